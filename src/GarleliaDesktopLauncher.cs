@@ -176,10 +176,9 @@ internal static class GarleliaDesktopLauncher
         {
             foreach (string line in File.ReadAllLines(envPath, Encoding.UTF8))
             {
-                // The match is case-sensitive here, while ReadEnvKey matches the key name ignoring
-                // case, so a lowercase key line is read but not replaced, and a second line is
-                // appended instead.
-                if (Regex.IsMatch(line, @"^\s*GARLELIA_LICENSE_KEY\s*="))
+                // The key name is matched ignoring case, as in ReadEnvKey, so the line it reads is the
+                // one replaced.
+                if (Regex.IsMatch(line, @"^\s*GARLELIA_LICENSE_KEY\s*=", RegexOptions.IgnoreCase))
                 {
                     lines.Add("GARLELIA_LICENSE_KEY=" + key);
                     done = true;
