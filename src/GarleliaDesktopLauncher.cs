@@ -16,10 +16,9 @@ internal static class GarleliaDesktopLauncher
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
 
-        string baseDir = AppDomain.CurrentDomain.BaseDirectory;
         // Trailing separators are removed so the folder path has a single form before files are
         // combined onto it.
-        string root = baseDir.TrimEnd(new[] { '\\', '/' });
+        string root = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(new[] { '\\', '/' });
         string metaPath = Path.Combine(root, "launcher.json");
         string title = "Garlelia";
         string start = "baslat.bat";
