@@ -44,7 +44,7 @@ started() { [ "$(cat "$d/baslat.started" 2>/dev/null)" = "$d" ]; }
 not_started() { [ ! -e "$d/baslat.started" ]; }
 env_is() { [ "$(cat "$d/.env")" = "$1" ]; }
 
-# Job 1: a stored key, quoted and after blank and comment lines, starts without a dialog; an existing
+# A stored key, quoted and after blank and comment lines, starts without a dialog; an existing
 # .env is not replaced from .env.example.
 package
 printf '# yorum\n\nGARLELIA_LICENSE_KEY="FVK-1"\n' > "$d/.env"
@@ -54,7 +54,7 @@ check "stored key: exit 0" [ $rc = 0 ]
 check "stored key: start file ran in the package folder" started
 check "stored key: .env kept" env_is "$(printf '# yorum\n\nGARLELIA_LICENSE_KEY="FVK-1"')"
 
-# Job 2: launcher.json names the title and the start file.
+# launcher.json names the title and the start file.
 package go.sh
 echo '{ "title": "Paket", "start": "go.sh", "keyHint": "PK-..." }' > "$d/launcher.json"
 launch '^Paket .+ lisans$' FVK-2
@@ -62,7 +62,7 @@ check "settings: exit 0" [ $rc = 0 ]
 check "settings: the named start file ran" started
 check "settings: key appended to a new .env" env_is "GARLELIA_LICENSE_KEY=FVK-2"
 
-# Job 3: no usable key; .env comes from .env.example, whose key line is replaced whatever its case,
+# No usable key; .env comes from .env.example, whose key line is replaced whatever its case,
 # and the next launch does not ask.
 package
 printf 'garlelia_license_key=\nOTHER=1\n' > "$d/.env.example"
@@ -84,7 +84,7 @@ for text in "" -; do
     check "no key ($text): no .env" [ ! -e "$d/.env" ]
 done
 
-# Job 4: a missing start file: an error, exit 1.
+# A missing start file: an error, exit 1.
 package none
 echo 'GARLELIA_LICENSE_KEY=FVK-4' > "$d/.env"
 launch '^Garlelia$' ""
