@@ -21,7 +21,8 @@ package() { # [START_NAME]: makes a package folder in $d holding the exe and the
 # three characters.
 answer() { # WINDOW_NAME TEXT: waits for the window, types TEXT, then Return (Escape where TEXT is -)
     local w
-    w=$(timeout 20 xdotool search --sync --onlyvisible --name "$1" | head -n 1)
+    # Searched again until found: a search that meets a window being destroyed fails with BadWindow.
+    w=$(timeout 20 bash -c 'until xdotool search --onlyvisible --name "$1" 2>/dev/null; do sleep 0.2; done' _ "$1" | head -n 1)
     [ -n "$w" ] || { echo "no window: $1"; return 1; }
     sleep 0.5
     xdotool windowfocus --sync "$w"
